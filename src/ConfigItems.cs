@@ -1,0 +1,19 @@
+using System.IO;
+using System.Runtime.CompilerServices;
+using MibeTec.App.Win.Consts;
+using MibeTec.App.Win.Encrytion;
+using MibeTec.App.Win.Shared;
+using Newtonsoft.Json;
+
+namespace MibeTec.App.Win
+{
+    /// <summary>
+    /// Identifies the items kept in the app's configuration.
+    /// </summary>
+    internal enum ConfigItems
+    {
+        Path,
+        EncryptedUserDetails,
+        TreeNodesFile,
+    }
+}
