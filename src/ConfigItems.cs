@@ -1,7 +1,5 @@
 using System.IO;
 using System.Runtime.CompilerServices;
-using MibeTec.App.Win.Consts;
-using MibeTec.App.Win.Encrytion;
 using MibeTec.App.Win.Shared;
 using Newtonsoft.Json;
 

@@ -484,7 +484,7 @@ namespace MibeTec.App.Win
                     if (!string.IsNullOrEmpty(newKeyword))
                     {
                         SelectedImage.Keywords.Add(newKeyword);
-                        var newLabel = new KeywordLabel(deletable: true)
+                        var newLabel = new KeywordLabel(false, true)
                             { Text = newKeyword };
 
                         // Find the FlowLayoutPanel
@@ -559,7 +559,7 @@ namespace MibeTec.App.Win
             if (!string.IsNullOrEmpty(newKeyword) && !SelectedImage.Keywords.Contains(newKeyword))
             {
                 SelectedImage.Keywords.Add(newKeyword);
-                var newLabel = new KeywordLabel(deletable: true) { Text = newKeyword };
+                var newLabel = new KeywordLabel(false, true) { Text = newKeyword };
                 flowLayoutPanel?.Controls.Add(newLabel);
                 SelectedImage = await Processing.SaveKeywordsToFileAsync(Globals.ExifToolPath, SelectedImage);
                 var nodes = treImages.Nodes.Find(SelectedImage.FileName, true);

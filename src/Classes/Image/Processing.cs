@@ -12,7 +12,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using MibeTec.App.Win.Consts;
 using MibeTec.App.Win.Shared;
 using MibeTec.App.Win.Shared.Processed;
 using ImageMagick;

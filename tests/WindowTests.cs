@@ -1,0 +1,291 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using MibeTec.App.Win;
+using MibeTec.App.Win.Classes;
+using MibeTec.App.Win.Classes.Image;
+using MibeTec.App.Win.components;
+using MibeTec.App.Win.Shared;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The jobs of the main window, run in its own message loop on picture files made here.
+    /// </summary>
+    public partial class WindowTests : AppTest
+    {
+        private FormRunner _runner;
+
+        private FormRunner Start()
+        {
+            _runner = new FormRunner();
+            return _runner;
+        }
+
+        private string _path;
+
+        public override void Dispose()
+        {
+            _runner?.Dispose();
+            if (_path != null)
+            {
+                Environment.SetEnvironmentVariable("PATH", _path);
+            }
+            base.Dispose();
+        }
+
+        /// <summary>Puts an explorer.exe first on PATH that writes what it was asked to show into the returned file.</summary>
+        private string RecordExplorerCalls()
+        {
+            var record = Path.Combine(Root, "explorer.txt");
+            var bin = Directory.CreateDirectory(Path.Combine(Root, "bin")).FullName;
+            File.WriteAllText(Path.Combine(bin, "explorer.exe"), "#!/bin/sh\nprintf '%s\\n' \"$*\" > " + record + "\n");
+            System.Diagnostics.Process.Start("chmod", "+x " + Path.Combine(bin, "explorer.exe")).WaitForExit();
+            _path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", bin + ":" + _path);
+            return record;
+        }
+
+        private static string WaitForFile(string file) =>
+            FormRunner.WaitForValue(() => File.Exists(file) ? File.ReadAllText(file).Trim() : null, Path.GetFileName(file));
+
+        private KeywordLabel[] KeywordLabels(FormRunner app) => app.Ui(() =>
+            app.Get<Panel>("panKeywordHolder").Controls.OfType<FlowLayoutPanel>().SelectMany(p => p.Controls.OfType<KeywordLabel>()).ToArray());
+
+        private void Select(FormRunner app, string nodeText, int keywordCount)
+        {
+            var node = app.Node(nodeText);
+            // The tree may have selected the node by itself before its keywords were read.
+            app.Ui(() => app.Get<TreeView>("treImages").SelectedNode = null);
+            app.Ui(() => app.Get<TreeView>("treImages").SelectedNode = node);
+            app.WaitFor(() => app.Get<PictureBox>("picImageDisplay").Image != null && KeywordLabels(app).Length == keywordCount + 1, "the preview");
+        }
+
+        /// <summary>Clicks a tag's X or + button.</summary>
+        private static void Click(FormRunner app, KeywordLabel label) => app.Ui(() => typeof(Control)
+            .GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+            .Invoke(label.Controls[1], new object[] { EventArgs.Empty }));
+
+        [Fact]
+        public void Start_BuildsTheTreeReadsKeywordsAndSavesTheCache()
+        {
+            Globals.AppVersion = "2.5.0.0";
+            MakeImage("beach.jpg", keywords: new[] { "sea", "sand" });
+            MakeImage("trips/tree.jpg");
+            File.WriteAllText(Path.Combine(Pictures, "notes.txt"), "not an image");
+
+            var app = Start();
+
+            app.WaitFor(() => app.Node("beach.jpg (2)") != null && app.Node("tree.jpg (0)") != null, "keywords read");
+            Assert.Equal("MibeTec AI v2.5.0.0", app.Ui(() => app.Form.Text));
+            var roots = app.Ui(() => app.Get<TreeView>("treImages").Nodes.Cast<TreeNode>().Select(n => n.Text).ToArray());
+            Assert.Equal(new[] { "trips", "beach.jpg (2)" }, roots);
+            Assert.Equal("sea;sand", app.Ui(() => app.Node("beach.jpg (2)").Tag));
+            app.WaitFor(() => File.Exists(Globals.AppConfigPath + "/" + Processing.GetHashString(Pictures)), "the tree cache");
+        }
+
+        [Fact]
+        public void ChooseFolder_TypedPathShowsItsImages_MissingPathSaysSo()
+        {
+            var other = Directory.CreateDirectory(Path.Combine(Root, "other")).FullName;
+            MakeImage("../other/dog.jpg", keywords: "dog");
+            var app = Start();
+            var box = app.Get<TextBox>("txtImageDirectory");
+
+            app.Ui(() => box.Text = other + " ");
+            app.Raise("txtImageDirectory_KeyPress", box, new KeyPressEventArgs('\r'));
+            app.WaitFor(() => app.Node("dog.jpg (1)") != null, "the typed folder");
+
+            var missing = Path.Combine(Root, "missing");
+            app.Ui(() => box.Text = missing);
+            app.Raise("txtImageDirectory_KeyPress", box, new KeyPressEventArgs('\r'));
+            Assert.Equal("Directory " + missing + " does not exist or is unable to be located!", app.AnswerMessageBox(DialogResult.OK));
+        }
+
+        [Fact]
+        public void RefreshFolder_NewItemsOnlyKeepsTheTree_OtherwiseRebuildsIt()
+        {
+            var first = MakeImage("first.jpg", keywords: "one");
+            var app = Start();
+            app.WaitFor(() => app.Node("first.jpg (1)") != null, "the tree");
+            var firstNode = app.Node("first.jpg (1)");
+
+            MakeImage("second.jpg", keywords: new[] { "a", "b" });
+            app.Raise("btnRefreshFolder_Click", null, EventArgs.Empty);
+            app.WaitFor(() => app.Node("second.jpg (2)") != null, "the new image");
+            Assert.Same(firstNode, app.Node("first.jpg (1)"));
+
+            File.Delete(first);
+            app.Ui(() => app.Get<CheckBox>("chkGetNewItems").Checked = false);
+            app.Raise("btnRefreshFolder_Click", null, EventArgs.Empty);
+            app.WaitFor(() => app.Node("first.jpg (1)") == null && app.Node("second.jpg (2)") != null, "the rebuilt tree");
+        }
+
+        [Fact]
+        public void SelectImage_ShowsPreviewTitleAndOneTagPerKeyword()
+        {
+            var file = MakeImage("beach.jpg", keywords: new[] { "sea", "sand" });
+            Processing.SaveKeywordsToFileAsync(Globals.ExifToolPath,
+                new MibeTec.App.Win.Shared.Processed.Image(file, KeywordsOf(file)) { Title = "Beach: day" }).Wait();
+            var app = Start();
+            app.WaitFor(() => app.Node("beach.jpg (2)") != null, "the tree");
+
+            Select(app, "beach.jpg (2)", 2);
+
+            Assert.Equal("Beach: day", app.Ui(() => app.Get<Label>("lblImageTitle").Text));
+            Assert.Equal(new[] { "sand", "sea", "" }, app.Ui(() => KeywordLabels(app).Select(k => k.Text).ToArray()));
+            Assert.True(app.Ui(() => KeywordLabels(app).Last().IsAddButton));
+        }
+
+        [Fact]
+        public void AddKeyword_WritesTheFile_RefusesADuplicate_IgnoresAnEmptyBox()
+        {
+            var file = MakeImage("beach.jpg", keywords: "sea");
+            var app = Start();
+            app.WaitFor(() => app.Node("beach.jpg (1)") != null, "the tree");
+            Select(app, "beach.jpg (1)", 1);
+
+            TextBox NewBox()
+            {
+                Click(app, KeywordLabels(app).Last());
+                return app.Ui(() => app.Get<Panel>("panKeywordHolder").Controls[0].Controls.OfType<TextBox>().Single());
+            }
+
+            var box = NewBox();
+            app.Ui(() => box.Text = " dune ");
+            app.Raise("TextBox_KeyDown", box, new KeyEventArgs(Keys.Enter));
+            WaitForKeywords(file, "sea", "dune");
+            app.WaitFor(() => app.Node("beach.jpg (2)") != null, "the new count");
+
+            box = app.Ui(() => app.Get<Panel>("panKeywordHolder").Controls[0].Controls.OfType<TextBox>().Single());
+            app.Ui(() => box.Text = "sea");
+            app.Raise("TextBox_KeyDown", box, new KeyEventArgs(Keys.Enter));
+            Assert.Equal("Keyword already exists on image.", app.AnswerMessageBox(DialogResult.OK));
+
+            app.Ui(() => box.Text = "  ");
+            app.Raise("TextBox_Leave", box, EventArgs.Empty);
+            app.WaitFor(() => box.IsDisposed, "the box to close");
+            Assert.Equal(new[] { "sea", "dune" }, KeywordsOf(file));
+        }
+
+        [Fact]
+        public void RemoveKeyword_FromTheFile_AndWithShiftFromEveryImage()
+        {
+            var beach = MakeImage("beach.jpg", keywords: new[] { "sea", "sand", "sun" });
+            var dune = MakeImage("dune.jpg", keywords: new[] { "sand", "sun" });
+            var app = Start();
+            app.WaitFor(() => app.Node("beach.jpg (3)") != null && app.Node("dune.jpg (2)") != null, "the tree");
+            Select(app, "beach.jpg (3)", 3);
+
+            Click(app, KeywordLabels(app).First(k => k.Text == "sea"));
+            WaitForKeywords(beach, "sand", "sun");
+            app.WaitFor(() => app.Node("beach.jpg (2)") != null, "the new count");
+
+            app.Raise("KeywordLabel_ShiftClickPerformed", new Label { Text = "sand" }, EventArgs.Empty);
+            WaitForKeywords(beach, "sun");
+            WaitForKeywords(dune, "sun");
+            app.WaitFor(() => app.Node("beach.jpg (1)") != null && app.Node("dune.jpg (1)") != null, "both counts");
+        }
+
+        [Fact]
+        public void StatusLight_FlashesWhileWorkRuns_CancelClearsTheQueue_DoubleClickEnablesButtons()
+        {
+            var app = Start();
+            app.WaitFor(() => app.Get<Label>("lblFileCount").Text == "All files Processed", "the first reading");
+            Queue.Add(Path.Combine(Pictures, "a.jpg"), Queue.ProcessingType.Details);
+            Queue.Add(Path.Combine(Pictures, "b.jpg"), Queue.ProcessingType.Details).State =
+                MibeTec.App.Win.Shared.Processed.ImageProcessingState.Processing;
+            var light = app.Get<PictureBox>("picStatusLight");
+
+            app.Raise("timFlasher_Tick", null, EventArgs.Empty);
+            app.WaitFor(() => light.Tag as string == "bullet_ball_glass_green.png", "the green light");
+            app.Raise("timFlasher_Tick", null, EventArgs.Empty);
+            app.WaitFor(() => light.Tag as string == "bullet_ball_glass_red.png", "the red light");
+            Assert.Equal("To be Processed 1 Processing 1 UI items 0", app.Ui(() => app.Get<Label>("lblFileCount").Text));
+            Assert.NotNull(app.Ui(() => light.Image));
+
+            app.Raise("btnCancelQue_Click", null, EventArgs.Empty);
+            app.Raise("timFlasher_Tick", null, EventArgs.Empty);
+            app.WaitFor(() => app.Get<Label>("lblFileCount").Text == "All files Processed", "the queue to empty");
+            Assert.Equal(0, Queue.GetUnprocessedItemCount() + Queue.GetActiveItemCount());
+
+            app.Ui(() => app.Get<Button>("btnProcessAllImages").Enabled = false);
+            app.Raise("picStatusLight_DoubleClick", null, EventArgs.Empty);
+            app.WaitFor(() => app.Get<Button>("btnProcessAllImages").Enabled && app.Get<Button>("btnGetImageCount").Enabled, "the buttons");
+        }
+
+        [Fact]
+        public void MoreInfo_ShowsTheImageAndAddsAKeywordToTheFile()
+        {
+            var file = MakeImage("beach.jpg", keywords: "sea");
+            var app = Start();
+            app.WaitFor(() => app.Node("beach.jpg (1)") != null, "the tree");
+            Select(app, "beach.jpg (1)", 1);
+
+            app.Raise("btnMoreImageDetails_Click", null, EventArgs.Empty);
+            var dialog = app.OpenDialog(f => f is FrmImageDetails);
+            var list = app.Ui(() => dialog.Controls[0].Controls.OfType<ListBox>().Single());
+            var box = app.Ui(() => dialog.Controls[0].Controls.OfType<TextBox>().Single());
+            Assert.Equal(new[] { "sea" }, app.Ui(() => list.Items.Cast<string>().ToArray()));
+
+            app.Ui(() => box.Text = "wave");
+            app.Post(() => typeof(FrmImageDetails).GetMethod("txtNewKeyword_KeyDown", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .Invoke(dialog, new object[] { box, new KeyEventArgs(Keys.Enter) }));
+            app.WaitFor(() => list.Items.Count == 2, "the new keyword");
+            WaitForKeywords(file, "sea", "wave");
+            app.Ui(() => dialog.DialogResult = DialogResult.OK);
+        }
+
+        [Fact]
+        public void DoubleClickPreview_AsksTheFileManagerToShowTheFile()
+        {
+            var file = MakeImage("beach.jpg", keywords: "sea");
+            var record = RecordExplorerCalls();
+            var app = Start();
+            app.WaitFor(() => app.Node("beach.jpg (1)") != null, "the tree");
+            Select(app, "beach.jpg (1)", 1);
+
+            app.Raise("picImageDisplay_DoubleClick", null, EventArgs.Empty);
+            Assert.Equal("/select, " + file, WaitForFile(record));
+        }
+
+        [Fact]
+        public void Closing_OffersToDeleteOldPreviewsOnceTheyReachOneGigabyte()
+        {
+            var old = Path.Combine(Globals.AppCachePath, "old");
+            var recent = Path.Combine(Globals.AppCachePath, "recent");
+            using (var stream = File.Create(old))
+            {
+                stream.SetLength(1L << 30);
+            }
+            File.WriteAllText(recent, "preview");
+            File.SetLastAccessTime(old, DateTime.Now.AddMonths(-4));
+            var app = Start();
+
+            app.Post(() => app.Form.Close());
+
+            Assert.Equal("Did you want to clear your cache of 1 GB?", app.AnswerMessageBox(DialogResult.Yes));
+            FormRunner.WaitForValue(() => File.Exists(old) ? null : "", "the old preview to go");
+            Assert.True(File.Exists(recent));
+        }
+
+        [Fact]
+        public void NextStart_LoadsTheSavedTreeInsteadOfRebuildingIt()
+        {
+            MakeImage("beach.jpg", keywords: "sea");
+            using (var first = new FormRunner())
+            {
+                first.WaitFor(() => first.Node("beach.jpg (1)") != null, "the tree");
+                first.WaitFor(() => File.Exists(Globals.AppConfigPath + "/" + Processing.GetHashString(Pictures)), "the tree cache");
+            }
+            MakeImage("later.jpg");
+
+            var app = Start();
+
+            app.WaitFor(() => app.Get<TreeView>("treImages").Nodes.Count > 0, "the tree");
+            Assert.Equal(new[] { "beach.jpg (1)" }, app.Ui(() => app.Get<TreeView>("treImages").Nodes.Cast<TreeNode>().Select(n => n.Text).ToArray()));
+        }
+    }
+}
