@@ -11,7 +11,7 @@ namespace MibeTec.App.Win.Classes
     {
         public static string MainWebUrl
         {
-            get => "https://api.photo-tagging.example";
+            get => System.Environment.GetEnvironmentVariable("MIBETEC_API_URL") ?? "https://api.photo-tagging.example";
         }
         public static string ApikeyName = "XApiKey";
         public static string ApikeyValue = "YOUR_API_KEY";

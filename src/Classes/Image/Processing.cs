@@ -67,8 +67,8 @@ namespace MibeTec.App.Win.Classes.Image
                     continue;
                 }
                 
-                // Only AI-type items are started by this loop.
-                if (nextImageToProcessState.ProcessingType == Queue.ProcessingType.AI)
+                // AI and Details items are started by this loop.
+                if (nextImageToProcessState.ProcessingType is Queue.ProcessingType.AI or Queue.ProcessingType.Details)
                 {
                     Console.WriteLine(nextImageToProcessState.FileName);
                     // The item is marked Processing and stored before its task starts, so the next
@@ -80,7 +80,7 @@ namespace MibeTec.App.Win.Classes.Image
                     // Not awaited. The semaphore, not this loop, caps how many images run at once
                     // (50).
                     var task = LimitConcurrencyAndProcessImage(nextImageToProcessState, ignoreAllReadyProcessed,
-                        getTitleAndDescription, cancellationTokenSource.Token);
+                        getTitleAndDescription, callBack, cancellationTokenSource.Token);
                     
                     tasks.Add(task);
                 }
@@ -101,15 +101,16 @@ namespace MibeTec.App.Win.Classes.Image
         }
 
         private async Task LimitConcurrencyAndProcessImage(Processed.Image nextImageToProcessState,
-            bool ignoreAllReadyProcessed, ProcessingType getTitleAndDescription, CancellationToken cancellationToken)
+            bool ignoreAllReadyProcessed, ProcessingType getTitleAndDescription, WorkCompletedCallBack callBack,
+            CancellationToken cancellationToken)
         {
             // WaitAsync runs outside the try, so a wait cancelled before a slot is taken never
             // reaches Release.
             await _semaphore.WaitAsync(cancellationToken);
             try
             {
-                await ProcessImageAsync(nextImageToProcessState, ignoreAllReadyProcessed, getTitleAndDescription,
-                    cancellationToken);
+                callBack(await ProcessImageAsync(nextImageToProcessState, ignoreAllReadyProcessed, getTitleAndDescription,
+                    cancellationToken));
             }
             finally
             {
