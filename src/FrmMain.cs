@@ -180,7 +180,7 @@ namespace MibeTec.App.Win
             {
                 foreach (TreeNode treeNode in treeNodeCollection)
                 {
-                    if (File.Exists(treeNode.Name) && !treeNode.Text.Contains("(?)"))
+                    if (File.Exists(treeNode.Name) && treeNode.Text.Contains("(?)"))
                     {
                         Queue.Add(new Image(treeNode.Name, new List<string>())
                         {
@@ -1426,6 +1426,7 @@ namespace MibeTec.App.Win
                 if (userResult == DialogResult.Yes)
                 {
                     await ProcessKeywordImageQueueAsync();
+                    await UpdateTreeFromQueueAsync();
                 }
                 else
                 {

@@ -190,6 +190,27 @@ namespace Tests
         }
 
         [Fact]
+        public void GetImageCount_CountsOnlyUnreadImagesAndReadsThem()
+        {
+            MakeImage("read.jpg", keywords: "sea");
+            MakeImage("also_read.jpg", keywords: "sky");
+            MakeImage("unread.jpg", keywords: new[] { "sand", "sun" });
+            var app = Start();
+            app.WaitFor(() => app.Node("read.jpg (1)") != null && app.Node("also_read.jpg (1)") != null && app.Node("unread.jpg (2)") != null, "the tree");
+            var unread = app.Node("unread.jpg (2)");
+            app.Ui(() =>
+            {
+                unread.Text = "unread.jpg (?)";
+                unread.Tag = null;
+            });
+
+            app.Raise("btnGetImageCount_Click", null, EventArgs.Empty);
+
+            Assert.Equal("You have 1 images that need their keywords read.  Do you want to do that now?", app.AnswerMessageBox(DialogResult.Yes));
+            app.WaitFor(() => unread.Text == "unread.jpg (2)" && (string)unread.Tag == "sand;sun", "the node to be read");
+        }
+
+        [Fact]
         public void StatusLight_FlashesWhileWorkRuns_CancelClearsTheQueue_DoubleClickEnablesButtons()
         {
             var app = Start();
