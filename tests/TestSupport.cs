@@ -184,12 +184,14 @@ namespace Tests
         public string AnswerMessageBox(DialogResult answer)
         {
             var box = OpenDialog(f => f.GetType().Name == "MessageBoxForm");
-            return Ui(() =>
+            var text = Ui(() =>
             {
-                var text = (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
                 box.DialogResult = answer;
-                return text;
+                return (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
             });
+            // Closing the window while the box's own loop still runs can leave that loop stuck.
+            WaitForValue(() => box.Visible ? null : text, "the message box to close");
+            return text;
         }
 
         public void Dispose()

@@ -56,6 +56,7 @@ namespace Tests
 
         private void Select(FormRunner app, string nodeText, int keywordCount)
         {
+            app.WaitFor(() => app.Node(nodeText) != null, "the tree");
             var node = app.Node(nodeText);
             // The tree may have selected the node by itself before its keywords were read.
             app.Ui(() => app.Get<TreeView>("treImages").SelectedNode = null);
@@ -130,7 +131,6 @@ namespace Tests
             Processing.SaveKeywordsToFileAsync(Globals.ExifToolPath,
                 new MibeTec.App.Win.Shared.Processed.Image(file, KeywordsOf(file)) { Title = "Beach: day" }).Wait();
             var app = Start();
-            app.WaitFor(() => app.Node("beach.jpg (2)") != null, "the tree");
 
             Select(app, "beach.jpg (2)", 2);
 
@@ -144,22 +144,18 @@ namespace Tests
         {
             var file = MakeImage("beach.jpg", keywords: "sea");
             var app = Start();
-            app.WaitFor(() => app.Node("beach.jpg (1)") != null, "the tree");
             Select(app, "beach.jpg (1)", 1);
 
-            TextBox NewBox()
-            {
-                Click(app, KeywordLabels(app).Last());
-                return app.Ui(() => app.Get<Panel>("panKeywordHolder").Controls[0].Controls.OfType<TextBox>().Single());
-            }
+            TextBox KeywordBox() => app.Ui(() => app.Get<Panel>("panKeywordHolder").Controls[0].Controls.OfType<TextBox>().Single());
 
-            var box = NewBox();
+            Click(app, KeywordLabels(app).Last());
+            var box = KeywordBox();
             app.Ui(() => box.Text = " dune ");
             app.Raise("TextBox_KeyDown", box, new KeyEventArgs(Keys.Enter));
             WaitForKeywords(file, "sea", "dune");
             app.WaitFor(() => app.Node("beach.jpg (2)") != null, "the new count");
 
-            box = app.Ui(() => app.Get<Panel>("panKeywordHolder").Controls[0].Controls.OfType<TextBox>().Single());
+            box = KeywordBox();
             app.Ui(() => box.Text = "sea");
             app.Raise("TextBox_KeyDown", box, new KeyEventArgs(Keys.Enter));
             Assert.Equal("Keyword already exists on image.", app.AnswerMessageBox(DialogResult.OK));
@@ -242,7 +238,6 @@ namespace Tests
         {
             var file = MakeImage("beach.jpg", keywords: "sea");
             var app = Start();
-            app.WaitFor(() => app.Node("beach.jpg (1)") != null, "the tree");
             Select(app, "beach.jpg (1)", 1);
 
             app.Raise("btnMoreImageDetails_Click", null, EventArgs.Empty);
@@ -265,7 +260,6 @@ namespace Tests
             var file = MakeImage("beach.jpg", keywords: "sea");
             var record = RecordExplorerCalls();
             var app = Start();
-            app.WaitFor(() => app.Node("beach.jpg (1)") != null, "the tree");
             Select(app, "beach.jpg (1)", 1);
 
             app.Raise("picImageDisplay_DoubleClick", null, EventArgs.Empty);
