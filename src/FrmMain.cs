@@ -1490,12 +1490,17 @@ namespace MibeTec.App.Win
             return Task.CompletedTask;
         }
 
-        private void btnMoreImageDetails_Click(object sender, EventArgs e)
+        private async void btnMoreImageDetails_Click(object sender, EventArgs e)
         {
-            var moreImageDetails = new FrmImageDetails(SelectedImage);
+            var detailsImage = SelectedImage;
+            var moreImageDetails = new FrmImageDetails(detailsImage);
             moreImageDetails.ShowDialog();
 
             // the dialog box might have added more keywords to the image, so we need to refresh the image details
+            var nodes = treImages.Nodes.Find(detailsImage.FileName, true);
+            if (nodes.Length > 0)
+                await ApplyImageProcessedToNodeAsync(nodes[0], detailsImage);
+            SaveTree();
             PopulateImageDetails(SelectedImage.FileName);
         }
 

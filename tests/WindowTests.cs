@@ -171,8 +171,9 @@ namespace Tests
         {
             var beach = MakeImage("beach.jpg", keywords: new[] { "sea", "sand", "sun" });
             var dune = MakeImage("dune.jpg", keywords: new[] { "sand", "sun" });
+            var tall = MakeImage("tall.jpg", keywords: "sand");
             var app = Start();
-            app.WaitFor(() => app.Node("beach.jpg (3)") != null && app.Node("dune.jpg (2)") != null, "the tree");
+            app.WaitFor(() => app.Node("beach.jpg (3)") != null && app.Node("dune.jpg (2)") != null && app.Node("tall.jpg (1)") != null, "the tree");
             Select(app, "beach.jpg (3)", 3);
 
             Click(app, KeywordLabels(app).First(k => k.Text == "sea"));
@@ -182,7 +183,8 @@ namespace Tests
             app.Raise("KeywordLabel_ShiftClickPerformed", new Label { Text = "sand" }, EventArgs.Empty);
             WaitForKeywords(beach, "sun");
             WaitForKeywords(dune, "sun");
-            app.WaitFor(() => app.Node("beach.jpg (1)") != null && app.Node("dune.jpg (1)") != null, "both counts");
+            WaitForKeywords(tall);
+            app.WaitFor(() => app.Node("beach.jpg (1)") != null && app.Node("dune.jpg (1)") != null && app.Node("tall.jpg (0)") != null, "the three counts");
         }
 
         [Fact]
@@ -252,6 +254,7 @@ namespace Tests
             app.WaitFor(() => list.Items.Count == 2, "the new keyword");
             WaitForKeywords(file, "sea", "wave");
             app.Ui(() => dialog.DialogResult = DialogResult.OK);
+            app.WaitFor(() => app.Node("beach.jpg (2)") != null && KeywordLabels(app).Any(k => k.Text == "wave"), "the new keyword in the main window");
         }
 
         [Fact]

@@ -64,7 +64,7 @@ namespace MibeTec.App.Win.Classes
                 if (removed)
                 {
                     node.Tag = string.Join(delimiter.ToString(), tagList);
-                    var list = node.Tag.ToString().Split(delimiter).ToList();
+                    var list = node.Tag.ToString().Split(new[] { delimiter }, StringSplitOptions.RemoveEmptyEntries).ToList();
                     var selectedImage = new MibeTec.App.Win.Shared.Processed.Image { FileName = node.Name, IsFile = true, Keywords = list };
                     // The new keyword list is written to the image file before NodeChanged fires,
                     // with the Image as sender.
