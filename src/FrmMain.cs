@@ -381,7 +381,9 @@ namespace MibeTec.App.Win
             {
                 picImageDisplay.Tag = "";
                 lblImageTitle.Text = "";
+                picImageDisplay.Image?.Dispose();
                 picImageDisplay.Image = null;
+                panKeywordHolder.Controls.Cast<Control>().ToList().ForEach(panel => panel.Dispose());
                 panKeywordHolder.Controls.Clear();
                 btnMoreImageDetails.Visible = false;
             });
@@ -405,10 +407,9 @@ namespace MibeTec.App.Win
             try
             {
                 System.Drawing.Image image;
-                using (var imageStream = new MemoryStream(await Processing.GetImageAsync(selectedNode.Name)))
-                {
-                    image = System.Drawing.Image.FromStream(imageStream);
-                }
+                // The stream stays open: GDI+ reads from it for as long as the image lives.
+                var imageStream = new MemoryStream(await Processing.GetImageAsync(selectedNode.Name));
+                image = System.Drawing.Image.FromStream(imageStream);
 
                 var populatedImageProcessed = await PopulateImageProcessed(selectedNode);
                 var flowLayoutPanel = new FlowLayoutPanel
@@ -432,11 +433,13 @@ namespace MibeTec.App.Win
 
                 UpdateGui(() =>
                 {
+                    picImageDisplay.Image?.Dispose();
                     picImageDisplay.Image = image;
                     picImageDisplay.Tag = selectedNode.Name;
                     lblImageTitle.Text = populatedImageProcessed.Title;
                     SelectedImage = populatedImageProcessed;
                     btnMoreImageDetails.Visible = true;
+                    panKeywordHolder.Controls.Cast<Control>().ToList().ForEach(panel => panel.Dispose());
                     panKeywordHolder.Controls.Clear();
                     panKeywordHolder.Controls.Add(flowLayoutPanel);
                 });
@@ -486,6 +489,8 @@ namespace MibeTec.App.Win
                         SelectedImage.Keywords.Add(newKeyword);
                         var newLabel = new KeywordLabel(false, true)
                             { Text = newKeyword };
+                        newLabel.Disposing += KeywordLabel_Disposing;
+                        newLabel.ShiftClickPerformed += KeywordLabel_ShiftClickPerformed;
 
                         // Find the FlowLayoutPanel
                         var flowLayoutPanel = panKeywordHolder.Controls.OfType<FlowLayoutPanel>().FirstOrDefault();
@@ -560,6 +565,8 @@ namespace MibeTec.App.Win
             {
                 SelectedImage.Keywords.Add(newKeyword);
                 var newLabel = new KeywordLabel(false, true) { Text = newKeyword };
+                newLabel.Disposing += KeywordLabel_Disposing;
+                newLabel.ShiftClickPerformed += KeywordLabel_ShiftClickPerformed;
                 flowLayoutPanel?.Controls.Add(newLabel);
                 SelectedImage = await Processing.SaveKeywordsToFileAsync(Globals.ExifToolPath, SelectedImage);
                 var nodes = treImages.Nodes.Find(SelectedImage.FileName, true);
@@ -580,12 +587,12 @@ namespace MibeTec.App.Win
             textBox.Dispose(); // Dispose of the textbox
         }
 
-        private void KeywordLabel_ShiftClickPerformed(object? sender, EventArgs e)
+        private async void KeywordLabel_ShiftClickPerformed(object? sender, EventArgs e)
         {
             var szKeyword = (Label)sender;
             var tagModifier = new TreeViewTagModifier();
             tagModifier.NodeChanged += new EventHandler(TagModifierOnNodeChanged);
-            tagModifier.RemoveKeywordFromTags(treImages, szKeyword.Text, ';');
+            await tagModifier.RemoveKeywordFromTags(treImages, szKeyword.Text, ';');
         }
 
         private async void TagModifierOnNodeChanged(object sender, EventArgs e)
@@ -771,7 +778,11 @@ namespace MibeTec.App.Win
             
             LogError("1.4");
             if (foundNodes.Length == 0)
+            {
+                nextImageToProcess.State = ImageProcessingState.Complete;
+                Queue.Update(nextImageToProcess);
                 return;
+            }
 
             var selectedNode = foundNodes[0];
             LogError($"updating node {nextImageToProcess.FileName} ");
@@ -836,7 +847,7 @@ namespace MibeTec.App.Win
             timFlasher.Enabled = true;
             btnCancelQue.Enabled = true;
             btnCancelQue.Visible = true;
-            await ProcessTreeViewNodesAndAddThemToTheImageProcessingQueAsync(treImages.SelectedNode.Nodes, false);
+            await ProcessTreeViewNodesAndAddThemToTheImageProcessingQueAsync(treImages.SelectedNode.Nodes, true);
             var newProcessing = new Processing();
             var selectedOption = ProcessingType.Keywords;
             if (cmbProcessType.SelectedItem is ProcessingType item)
@@ -883,7 +894,7 @@ namespace MibeTec.App.Win
 
         public static async Task SaveStringToFileAsync(string content, string fileName)
         {
-            using var writer = new StreamWriter(fileName, true);
+            using var writer = new StreamWriter(fileName, false);
             await writer.WriteAsync(content);
         }
 
@@ -984,15 +995,15 @@ namespace MibeTec.App.Win
                 if (newNode == null)
                     continue;
                 
-                await _semaphore.WaitAsync();
-
+                // A sub-folder takes no slot: it waits for slots of its own, and holding one
+                // while it waits could leave every slot held by a waiting folder.
                 if (newNode.Nodes.Count > 0)
                 {
-                    tasks.Add(Task.Run(() => RemoveKeywordsFromAllNodesAsync(newNode))
-                        .ContinueWith(_ => _semaphore.Release()));
+                    tasks.Add(Task.Run(() => RemoveKeywordsFromAllNodesAsync(newNode)));
                 }
                 else
                 {
+                    await _semaphore.WaitAsync();
                     tasks.Add(Task.Run(() => RemoveKeywordsFromNodeAsync(newNode))
                         .ContinueWith(_ => _semaphore.Release()));
                 }
@@ -1012,7 +1023,7 @@ namespace MibeTec.App.Win
 
                 UpdateGui(() =>
                 {
-                    treImages.SelectedNode.BackColor = ColorTranslator.FromHtml("#e9f7ee");
+                    inTreeNode.BackColor = ColorTranslator.FromHtml("#e9f7ee");
                     inTreeNode.Tag = "";
                 });
 
@@ -1045,7 +1056,11 @@ namespace MibeTec.App.Win
             var foundNodes = treImages.Nodes.Find(originalFileName, true);
 
             if (foundNodes.Length == 0)
+            {
+                inImageProcessed.State = ImageProcessingState.Complete;
+                Queue.Update(inImageProcessed);
                 return;
+            }
 
             var selectedNode = foundNodes[0];
             if (inImageProcessed.State == ImageProcessingState.FileRenamed &&
@@ -1493,7 +1508,7 @@ namespace MibeTec.App.Win
         private async void btnMoreImageDetails_Click(object sender, EventArgs e)
         {
             var detailsImage = SelectedImage;
-            var moreImageDetails = new FrmImageDetails(detailsImage);
+            using var moreImageDetails = new FrmImageDetails(detailsImage);
             moreImageDetails.ShowDialog();
 
             // the dialog box might have added more keywords to the image, so we need to refresh the image details
@@ -1508,7 +1523,7 @@ namespace MibeTec.App.Win
         {
             try
             {
-                var imageFileName = picImageDisplay.Tag.ToString();
+                var imageFileName = picImageDisplay.Tag?.ToString();
                 if (!File.Exists(imageFileName))
                     return;
                 var args = "/select, \"" + imageFileName + "\"";

@@ -85,6 +85,53 @@ namespace Tests
         }
 
         [Fact]
+        public void ProcessingAFileExifToolCannotRead_EndsAsErrorWithAShortMessage()
+        {
+            var file = Path.Combine(Pictures, "zeros.jpg");
+            File.WriteAllBytes(file, new byte[2048].Concat(new byte[] { 1 }).ToArray());
+
+            var image = new Processing().ProcessImageAsync(Queue.Add(file, Queue.ProcessingType.Details), false,
+                ProcessingType.TitleAndDescription, System.Threading.CancellationToken.None).Result;
+
+            Assert.Equal(ImageProcessingState.Error, image.State);
+            Assert.Equal("ExifTool returned an error: Error: Reading keywords from file.", image.ErrorMessage);
+            Assert.Equal(0, Queue.GetActiveItemCount());
+        }
+
+        [Fact]
+        public void QueueingAFolderImage_SkipsATaggedFileUnlessToldToIgnoreTheMarker()
+        {
+            var file = MakeImage("old.jpg", keywords: new[] { "pear", "MibeTec - AI" });
+            var node = new TreeNode("old.jpg (2)") { Name = file };
+
+            Assert.Equal(ImageProcessingState.Error, Processing.ProcessSingleNodeAndAddItToTheImageProcessingQueAsync(node, false).Result.State);
+            Assert.Equal(ImageProcessingState.New, Processing.ProcessSingleNodeAndAddItToTheImageProcessingQueAsync(node, true).Result.State);
+        }
+
+        [Fact]
+        public void RemoveKeywordFromTags_EndsWhenEveryFileIsWritten()
+        {
+            var beach = MakeImage("beach.jpg", keywords: new[] { "sea", "sand" });
+            var dune = MakeImage("trip/dune.jpg", keywords: "sand");
+            var tree = FormRunner.OnUiThread(() =>
+            {
+                var view = new TreeView();
+                view.Nodes.Add(beach, "beach.jpg (2)").Tag = "sea;sand";
+                view.Nodes.Add("trip", "trip").Nodes.Add(dune, "dune.jpg (1)").Tag = "sand";
+                return view;
+            });
+            var changed = new System.Collections.Generic.List<string>();
+            var modifier = new TreeViewTagModifier();
+            modifier.NodeChanged += (sender, e) => changed.Add(((Image)sender).FileName);
+
+            modifier.RemoveKeywordFromTags(tree, "sand").Wait();
+
+            Assert.Equal(new[] { "sea" }, KeywordsOf(beach));
+            Assert.Empty(KeywordsOf(dune));
+            Assert.Equal(new[] { beach, dune }, changed);
+        }
+
+        [Fact]
         public void Queue_KeepsOneItemPerFile_AndCountsWhatTheLoopsCanPick()
         {
             var a = Path.Combine(Pictures, "a.jpg");

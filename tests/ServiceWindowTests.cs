@@ -70,10 +70,10 @@ namespace Tests
         [Fact]
         public void FolderMenu_ProcessesTheFolderWritesABlogAndRemovesAllData()
         {
-            var file = MakeImage("trip/sunny_beach.jpg", 50, 50);
+            var file = MakeImage("trip/sunny_beach.jpg", 50, 50, Marker);
             var other = MakeImage("trip/blue_sea.jpg", 80, 40);
             var record = RecordExplorerCalls();
-            var app = StartProcessing(ProcessingType.TitleDescriptionAndKeywords, "sunny_beach.jpg (0)", "blue_sea.jpg (0)");
+            var app = StartProcessing(ProcessingType.TitleDescriptionAndKeywords, "sunny_beach.jpg (1)", "blue_sea.jpg (0)");
             app.Ui(() => app.Get<TreeView>("treImages").SelectedNode = app.Node("trip"));
 
             app.Raise("PopupMenu_PopulateAllKeywordsFolder_Click", null, EventArgs.Empty);

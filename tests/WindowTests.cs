@@ -64,9 +64,9 @@ namespace Tests
             app.WaitFor(() => app.Get<PictureBox>("picImageDisplay").Image != null && KeywordLabels(app).Length == keywordCount + 1, "the preview");
         }
 
-        /// <summary>Clicks a tag's X or + button.</summary>
-        private static void Click(FormRunner app, KeywordLabel label) => app.Ui(() => typeof(Control)
-            .GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+        /// <summary>Clicks a tag's X or + button, or with "OnMouseEnter" moves the pointer onto it.</summary>
+        private static void Click(FormRunner app, KeywordLabel label, string raise = "OnClick") => app.Ui(() => typeof(Control)
+            .GetMethod(raise, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
             .Invoke(label.Controls[1], new object[] { EventArgs.Empty }));
 
         [Fact]
@@ -114,8 +114,10 @@ namespace Tests
             var firstNode = app.Node("first.jpg (1)");
 
             MakeImage("second.jpg", keywords: new[] { "a", "b" });
+            // Still queued from another folder, so it has no node in this tree.
+            Queue.Add(MakeImage("../elsewhere/left.jpg"), Queue.ProcessingType.Keywords);
             app.Raise("btnRefreshFolder_Click", null, EventArgs.Empty);
-            app.WaitFor(() => app.Node("second.jpg (2)") != null, "the new image");
+            app.WaitFor(() => app.Node("second.jpg (2)") != null && Queue.GetActiveItemCount() == 0, "the new image");
             Assert.Same(firstNode, app.Node("first.jpg (1)"));
 
             File.Delete(first);
@@ -130,6 +132,7 @@ namespace Tests
             var file = MakeImage("beach.jpg", keywords: new[] { "sea", "sand" });
             Processing.SaveKeywordsToFileAsync(Globals.ExifToolPath,
                 new MibeTec.App.Win.Shared.Processed.Image(file, KeywordsOf(file)) { Title = "Beach: day" }).Wait();
+            MakeImage("dune.jpg", keywords: "sand");
             var app = Start();
 
             Select(app, "beach.jpg (2)", 2);
@@ -137,6 +140,12 @@ namespace Tests
             Assert.Equal("Beach: day", app.Ui(() => app.Get<Label>("lblImageTitle").Text));
             Assert.Equal(new[] { "sand", "sea", "" }, app.Ui(() => KeywordLabels(app).Select(k => k.Text).ToArray()));
             Assert.True(app.Ui(() => KeywordLabels(app).Last().IsAddButton));
+
+            var tags = app.Ui(() => app.Get<Panel>("panKeywordHolder").Controls[0]);
+            var preview = app.Ui(() => app.Get<PictureBox>("picImageDisplay").Image);
+            Select(app, "dune.jpg (1)", 1);
+            Assert.True(app.Ui(() => tags.IsDisposed));
+            Assert.Throws<ArgumentException>(() => preview.Width);
         }
 
         [Fact]
@@ -164,6 +173,9 @@ namespace Tests
             app.Raise("TextBox_Leave", box, EventArgs.Empty);
             app.WaitFor(() => box.IsDisposed, "the box to close");
             Assert.Equal(new[] { "sea", "dune" }, KeywordsOf(file));
+
+            Click(app, KeywordLabels(app).Single(k => k.Text == "dune"));
+            WaitForKeywords(file, "sea");
         }
 
         [Fact]
@@ -176,8 +188,12 @@ namespace Tests
             app.WaitFor(() => app.Node("beach.jpg (3)") != null && app.Node("dune.jpg (2)") != null && app.Node("tall.jpg (1)") != null, "the tree");
             Select(app, "beach.jpg (3)", 3);
 
-            Click(app, KeywordLabels(app).First(k => k.Text == "sea"));
+            var sea = KeywordLabels(app).First(k => k.Text == "sea");
+            Click(app, sea, "OnMouseEnter");
+            Click(app, sea);
             WaitForKeywords(beach, "sand", "sun");
+            Assert.False(app.Ui(() => ((Timer)typeof(KeywordLabel).GetField("_shiftKeyTimer",
+                System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(sea)).Enabled));
             app.WaitFor(() => app.Node("beach.jpg (2)") != null, "the new count");
 
             app.Raise("KeywordLabel_ShiftClickPerformed", new Label { Text = "sand" }, EventArgs.Empty);
@@ -185,6 +201,24 @@ namespace Tests
             WaitForKeywords(dune, "sun");
             WaitForKeywords(tall);
             app.WaitFor(() => app.Node("beach.jpg (1)") != null && app.Node("dune.jpg (1)") != null && app.Node("tall.jpg (0)") != null, "the three counts");
+        }
+
+        [Fact]
+        public void FolderMenu_RemoveAllData_EndsInAFolderOfManyNonEmptySubFolders()
+        {
+            // Three levels of folders in each, so every level waits for a slot of its own.
+            for (var i = 0; i < 60; i++)
+            {
+                Directory.CreateDirectory(Path.Combine(Pictures, "many", "d" + i, "e", "f", "g"));
+            }
+            var last = MakeImage("many/zz.jpg", keywords: "last");
+            var app = Start();
+            app.WaitFor(() => app.Node("zz.jpg (1)") != null, "the tree");
+            app.Ui(() => app.Get<TreeView>("treImages").SelectedNode = app.Node("many"));
+
+            app.Raise("RemoveKeywordsFromAllNodesAsync", null, EventArgs.Empty);
+
+            WaitForKeywords(last);
         }
 
         [Fact]
@@ -262,7 +296,14 @@ namespace Tests
         {
             var file = MakeImage("beach.jpg", keywords: "sea");
             var record = RecordExplorerCalls();
+            Settings.SetSetting(ConfigItems.Path, Path.Combine(Root, "missing"));
             var app = Start();
+            // No folder is open yet, so no image has been shown.
+            app.Ui(() => typeof(FrmMain).GetMethod("picImageDisplay_DoubleClick", System.Reflection.BindingFlags.NonPublic |
+                System.Reflection.BindingFlags.Instance).Invoke(app.Form, new object[] { null, EventArgs.Empty }));
+            var box = app.Get<TextBox>("txtImageDirectory");
+            app.Ui(() => box.Text = Pictures);
+            app.Raise("txtImageDirectory_KeyPress", box, new KeyPressEventArgs('\r'));
             Select(app, "beach.jpg (1)", 1);
 
             app.Raise("picImageDisplay_DoubleClick", null, EventArgs.Empty);

@@ -2,6 +2,7 @@ using MibeTec.App.Win.Shared.Processed;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 namespace MibeTec.App.Win.Classes
@@ -44,15 +45,15 @@ namespace MibeTec.App.Win.Classes
         /// <summary>
         /// The default delimiter is ';', unlike the searcher's ','.
         /// </summary>
-        public void RemoveKeywordFromTags(TreeView treeView, string wordToRemove, char delimiter = ';')
+        public async Task RemoveKeywordFromTags(TreeView treeView, string wordToRemove, char delimiter = ';')
         {
             foreach (TreeNode rootNode in treeView.Nodes)
             {
-                RemoveKeywordFromTagsRecursive(rootNode, wordToRemove, delimiter);
+                await RemoveKeywordFromTagsRecursive(rootNode, wordToRemove, delimiter);
             }
         }
 
-        private async void RemoveKeywordFromTagsRecursive(TreeNode node, string wordToRemove, char delimiter)
+        private async Task RemoveKeywordFromTagsRecursive(TreeNode node, string wordToRemove, char delimiter)
         {
             // Contains is only a substring pre-check. List.Remove below drops the first exact
             // entry only, so "a;b;a" minus "a" gives "b;a".
@@ -76,7 +77,7 @@ namespace MibeTec.App.Win.Classes
 
             foreach (TreeNode childNode in node.Nodes)
             {
-                RemoveKeywordFromTagsRecursive(childNode, wordToRemove, delimiter);
+                await RemoveKeywordFromTagsRecursive(childNode, wordToRemove, delimiter);
             }
 
         }

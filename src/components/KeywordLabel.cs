@@ -68,7 +68,7 @@ namespace MibeTec.App.Win.components {
 			// assigns afterwards show only after a hover.
 			this._keywordButton.ForeColor = this.IsAddButton ? this.AddButtonForeColor : this.DefaultForeColor;
 			this._toolTip = new ToolTip();
-			var defaultToolTipText = this.IsAddButton ? "Add Keyword" : "Remove keyword";
+			var defaultToolTipText = this.IsAddButton ? "Add Keyword" : this.DefaultToolTipText;
 			this._toolTip.SetToolTip(this._keywordButton, defaultToolTipText);
 			if ( inShowButton ) {
 				this.Controls.Add(this._keywordButton);
@@ -114,7 +114,7 @@ namespace MibeTec.App.Win.components {
 		private void button_MouseLeave ( object? sender, EventArgs e ) {
 			this._shiftKeyTimer.Stop();
 			this._keywordButton.ForeColor = this.IsAddButton ? this.AddButtonForeColor : this.DefaultForeColor;
-			this._toolTip.SetToolTip(this._keywordButton, this.IsAddButton ? "Add Keyword" : "Remove keyword");
+			this._toolTip.SetToolTip(this._keywordButton, this.IsAddButton ? "Add Keyword" : this.DefaultToolTipText);
 		}
 
 		private void ShiftKeyTimer_Tick ( object? sender, EventArgs e ) {
@@ -124,7 +124,7 @@ namespace MibeTec.App.Win.components {
 				this.IsAddButton ? this.AddButtonForeColor : this.DefaultForeColor;
 			var toolTipText =
 				isShiftPressed ? this.ShiftPressedToolTipText :
-				this.IsAddButton ? "Add Keyword" : "Remove keyword";
+				this.IsAddButton ? "Add Keyword" : this.DefaultToolTipText;
 			this._toolTip.SetToolTip(this._keywordButton, toolTipText);
 		}
 
@@ -177,6 +177,10 @@ namespace MibeTec.App.Win.components {
 		protected override void Dispose ( bool disposing ) {
 			if ( disposing && (this.components != null) ) {
 				this.components.Dispose();
+			}
+			if ( disposing ) {
+				this._shiftKeyTimer.Dispose();
+				this._toolTip.Dispose();
 			}
 			base.Dispose(disposing);
 		}

@@ -198,10 +198,12 @@ namespace MibeTec.App.Win.Classes.Image
                     inImage = await GetKeyWordsTask(inImage);
                 }
 
-                // A failed metadata read or keyword request stops here. Nothing is written to the
-                // file.
+                // A failed metadata read or keyword request stops here, marked Error. Nothing is
+                // written to the file.
                 if (inImage.Success == false)
                 {
+                    inImage.State = ImageProcessingState.Error;
+                    Queue.Update(inImage);
                     return inImage;
                 }
 
@@ -262,14 +264,16 @@ namespace MibeTec.App.Win.Classes.Image
                     try
                     {
                         // SaveKeywordsToFileAsync reports most ExifTool failures through Success
-                        // and ErrorMessage instead of throwing. Either way the image is then
-                        // marked Processed.
+                        // and ErrorMessage instead of throwing, and the catch below records a throw
+                        // the same way. Either way the image is then marked Processed.
                         inImage = await SaveKeywordsToFileAsync(Globals.ExifToolPath, inImage);
                         Console.WriteLine(@"Keywords saved to: " + inImage.FileName);
                     }
                     catch (Exception e)
                     {
                         Console.WriteLine(@"Error writing metadata to file: " + e.Message);
+                        inImage.Success = false;
+                        inImage.ErrorMessage = @"Error writing metadata to file: " + e.Message;
                     }
 
                     inImage.State = ImageProcessingState.Processed;
@@ -1039,9 +1043,9 @@ namespace MibeTec.App.Win.Classes.Image
             {
                 if (processedImage.Keywords != null)
                 {
-                    // An already-tagged file is set to Error here only when
+                    // An already-tagged file is set to Error here, so it is skipped, unless
                     // ignoreAllReadyProcessed is true.
-                    if (processedImage.Keywords.Any(x => x.Equals("MibeTec - AI")) & ignoreAllReadyProcessed)
+                    if (processedImage.Keywords.Any(x => x.Equals("MibeTec - AI")) & !ignoreAllReadyProcessed)
                     {
                         processedImage.State = ImageProcessingState.Error;
                         Queue.Update(processedImage);
