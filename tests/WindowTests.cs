@@ -206,7 +206,8 @@ namespace Tests
         [Fact]
         public void FolderMenu_RemoveAllData_EndsInAFolderOfManyNonEmptySubFolders()
         {
-            // Three levels of folders in each, so every level waits for a slot of its own.
+            // Three levels of folders in each: a folder that kept its slot while waiting for its
+            // children's slots would leave every slot held by a waiting folder.
             for (var i = 0; i < 60; i++)
             {
                 Directory.CreateDirectory(Path.Combine(Pictures, "many", "d" + i, "e", "f", "g"));
