@@ -56,7 +56,7 @@ namespace MibeTec.App.Win
         private ComboBox cmbProcessType;
 
         // Semaphore to control concurrency, allowing up to 50 operations to run simultaneously
-        private readonly SemaphoreSlim _semaphore = new SemaphoreSlim(50);
+        private readonly SemaphoreSlim _semaphore = new SemaphoreSlim(Globals.MaxNumberOfProcesses);
 
         public FrmMain()
         {
@@ -1023,7 +1023,7 @@ namespace MibeTec.App.Win
 
                 UpdateGui(() =>
                 {
-                    inTreeNode.BackColor = ColorTranslator.FromHtml("#e9f7ee");
+                    inTreeNode.BackColor = ColorTranslator.FromHtml(Globals.ProcessColor);
                     inTreeNode.Tag = "";
                 });
 

@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
+using MibeTec.App.Win.Classes;
 
 namespace MibeTec.App.Win.components {
 	/// <summary>
@@ -160,7 +161,7 @@ namespace MibeTec.App.Win.components {
 				this._keywordLabel.Text = value;
 				// This exact text hides the button; KeywordText sets the text without changing
 				// visibility.
-				if ( value == "MibeTec - AI" ) {
+				if ( value == Globals.AllReadyProcessedTag ) {
 					this._keywordButton.Visible = false;
 				} else {
 					this._keywordButton.Visible = true;

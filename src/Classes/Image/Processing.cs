@@ -43,7 +43,7 @@ namespace MibeTec.App.Win.Classes.Image
 
 
         // Define a semaphore to limit the number of concurrent tasks
-        private readonly SemaphoreSlim _semaphore = new SemaphoreSlim(50);
+        private readonly SemaphoreSlim _semaphore = new SemaphoreSlim(Globals.MaxNumberOfProcesses);
 
         // Process queue and track workers
         public async Task<bool> ProcessImageQueue(bool ignoreAllReadyProcessed, WorkCompletedCallBack callBack,
@@ -133,7 +133,7 @@ namespace MibeTec.App.Win.Classes.Image
 
             var splits = inNode.Tag.ToString().Split(';').ToList();
             // Exact, case-sensitive match. "mibetec - ai" or extra spaces do not count.
-            splits = splits.Where(x => x.Equals("MibeTec - AI")).ToList();
+            splits = splits.Where(x => x.Equals(Globals.AllReadyProcessedTag)).ToList();
             if (ignoreAllReadyProcessedbool)
             {
                 return false;
@@ -176,7 +176,7 @@ namespace MibeTec.App.Win.Classes.Image
                 {
                     // Files tagged by an earlier run are marked Processed without any request,
                     // unless ignoreAllReadyProcessed is set.
-                    if (inImage.Keywords.Any(x => x.Equals("MibeTec - AI")) && ignoreAllReadyProcessed == false)
+                    if (inImage.Keywords.Any(x => x.Equals(Globals.AllReadyProcessedTag)) && ignoreAllReadyProcessed == false)
                     {
                         Queue.Busy = false;
                         inImage.State = ImageProcessingState.Processed;
@@ -212,7 +212,7 @@ namespace MibeTec.App.Win.Classes.Image
                     if (inImage.Keywords != null)
                     {
                         // The marker lets later runs recognise this file (see the check above).
-                        inImage.Keywords.Add("MibeTec - AI");
+                        inImage.Keywords.Add(Globals.AllReadyProcessedTag);
                         if (orginalKeyWords != null)
                         {
                             // Service keywords come first, then the file's keywords; Distinct is
@@ -1045,7 +1045,7 @@ namespace MibeTec.App.Win.Classes.Image
                 {
                     // An already-tagged file is set to Error here, so it is skipped, unless
                     // ignoreAllReadyProcessed is true.
-                    if (processedImage.Keywords.Any(x => x.Equals("MibeTec - AI")) & !ignoreAllReadyProcessed)
+                    if (processedImage.Keywords.Any(x => x.Equals(Globals.AllReadyProcessedTag)) & !ignoreAllReadyProcessed)
                     {
                         processedImage.State = ImageProcessingState.Error;
                         Queue.Update(processedImage);
