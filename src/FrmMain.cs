@@ -589,10 +589,10 @@ namespace MibeTec.App.Win
 
         private async void KeywordLabel_ShiftClickPerformed(object? sender, EventArgs e)
         {
-            var szKeyword = (Label)sender;
+            var keywordLabel = (Label)sender;
             var tagModifier = new TreeViewTagModifier();
             tagModifier.NodeChanged += new EventHandler(TagModifierOnNodeChanged);
-            await tagModifier.RemoveKeywordFromTags(treImages, szKeyword.Text, ';');
+            await tagModifier.RemoveKeywordFromTags(treImages, keywordLabel.Text, ';');
         }
 
         private async void TagModifierOnNodeChanged(object sender, EventArgs e)
@@ -1132,7 +1132,7 @@ namespace MibeTec.App.Win
             try
             {
                 var appDataFile = Globals.AppConfigPath + @"\treenode.dat";
-                var infoSpecificCacheFile = Globals.AppConfigPath + @"\" + Processing.GetHashString(txtImageDirectory.Text);
+                var pathSpecificCacheFile = Globals.AppConfigPath + @"\" + Processing.GetHashString(txtImageDirectory.Text);
 
                 if (!_savingTree)
                 {
@@ -1151,7 +1151,7 @@ namespace MibeTec.App.Win
 
 
                         // After saving to appDataFile, save this tree to a cache file specific to the current path
-                        using Stream streamAppDataFile = File.Open(infoSpecificCacheFile, FileMode.Create);
+                        using Stream streamAppDataFile = File.Open(pathSpecificCacheFile, FileMode.Create);
                         binaryFormatter.Serialize(streamAppDataFile, treImages.Nodes.Cast<TreeNode>().ToList());
                     }
                     catch (IOException ioEx)
@@ -1175,18 +1175,18 @@ namespace MibeTec.App.Win
         {
             try
             {
-                var infoSpecificCacheFile = Globals.AppConfigPath + @"\" + Processing.GetHashString(rootPath);
+                var cacheFile = Globals.AppConfigPath + @"\" + Processing.GetHashString(rootPath);
                 tree.Nodes.Clear();
-                if (!File.Exists(infoSpecificCacheFile))
+                if (!File.Exists(cacheFile))
                 {
-                    infoSpecificCacheFile = Globals.AppConfigPath + @"\treenode.dat";
-                    if (!File.Exists(infoSpecificCacheFile))
+                    cacheFile = Globals.AppConfigPath + @"\treenode.dat";
+                    if (!File.Exists(cacheFile))
                         return false;
                 }
 
                 // We found the cache file, so we will load that instead
 
-                using Stream stream = File.Open(infoSpecificCacheFile, FileMode.Open);
+                using Stream stream = File.Open(cacheFile, FileMode.Open);
                 var binaryFormatter = new BinaryFormatter { Binder = new TreeNodeSerializationBinder() };
                 var newTreeNodes =
                     binaryFormatter.Deserialize(stream) as IEnumerable<TreeNode> ?? Array.Empty<TreeNode>();
@@ -1529,9 +1529,9 @@ namespace MibeTec.App.Win
                 var args = "/select, \"" + imageFileName + "\"";
                 Process.Start("explorer.exe", args);
             }
-            catch (Exception antPathologicalException)
+            catch (Exception ex)
             {
-                Console.WriteLine(antPathologicalException);
+                Console.WriteLine(ex);
                 throw;
             }
         }
@@ -1545,11 +1545,11 @@ namespace MibeTec.App.Win
         {
             try
             {
-                string appStartupPath =
+                string errorLogPath =
                     System.IO.Path.Combine(Application.StartupPath, "ErrorLog.txt");
                 string exceptionMessage = $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] Exception: {ex}\n";
 
-                using (StreamWriter sw = File.AppendText(appStartupPath)) // Opens the file for appending
+                using (StreamWriter sw = File.AppendText(errorLogPath)) // Opens the file for appending
                 {
                     sw.WriteLine(exceptionMessage);
                 }

@@ -122,9 +122,9 @@ namespace MibeTec.App.Win.Classes.Image
         
         /// <summary>
         /// The Tag is a semicolon-separated list. The result is true only when an entry equals the
-        /// marker exactly and ignoreAllReadyProcessedbool is false. A null Tag gives false.
+        /// marker exactly and ignoreAllReadyProcessed is false. A null Tag gives false.
         /// </summary>
-        public static bool HasImageAlreadyBeenProcessed(TreeNode inNode, bool ignoreAllReadyProcessedbool)
+        public static bool HasImageAlreadyBeenProcessed(TreeNode inNode, bool ignoreAllReadyProcessed)
         {
             if (inNode.Tag == null)
             {
@@ -134,7 +134,7 @@ namespace MibeTec.App.Win.Classes.Image
             var splits = inNode.Tag.ToString().Split(';').ToList();
             // Exact, case-sensitive match. "mibetec - ai" or extra spaces do not count.
             splits = splits.Where(x => x.Equals(Globals.AllReadyProcessedTag)).ToList();
-            if (ignoreAllReadyProcessedbool)
+            if (ignoreAllReadyProcessed)
             {
                 return false;
             }
@@ -191,7 +191,7 @@ namespace MibeTec.App.Win.Classes.Image
 
                 // GetKeyWordsTask assigns a new list, so this reference still holds the file's own
                 // keywords for the merge.
-                var orginalKeyWords = inImage.Keywords;
+                var originalKeywords = inImage.Keywords;
                 if (getImageTitleAndDescription is ProcessingType.Keywords
                     or ProcessingType.TitleDescriptionAndKeywords)
                 {
@@ -213,13 +213,13 @@ namespace MibeTec.App.Win.Classes.Image
                     {
                         // The marker lets later runs recognise this file (see the check above).
                         inImage.Keywords.Add(Globals.AllReadyProcessedTag);
-                        if (orginalKeyWords != null)
+                        if (originalKeywords != null)
                         {
                             // Service keywords come first, then the file's keywords; Distinct is
                             // case-sensitive and keeps the first occurrence. Example: [Tree, Sky,
                             // MibeTec - AI] merged with [Sky, Family] gives [Tree, Sky, MibeTec
                             // - AI, Family].
-                            inImage.Keywords = inImage.Keywords.Concat(orginalKeyWords).Distinct().ToList();
+                            inImage.Keywords = inImage.Keywords.Concat(originalKeywords).Distinct().ToList();
                         }
 
                         if (getImageTitleAndDescription is ProcessingType.TitleDescriptionAndKeywords
@@ -301,7 +301,7 @@ namespace MibeTec.App.Win.Classes.Image
         /// success Keywords is replaced by the service's list. On failure Success is false and
         /// Keywords stays as it was read from the file.
         /// </summary>
-        private static async Task<Processed.Image> GetKeyWordsTask(Processed.Image inImgeImageProcessed)
+        private static async Task<Processed.Image> GetKeyWordsTask(Processed.Image inImageProcessed)
         {
             var outKeywords = new List<string>();
 
@@ -314,29 +314,29 @@ namespace MibeTec.App.Win.Classes.Image
             };
 
 
-            byte[] bytesOut = await GetImageAsync(inImgeImageProcessed.FileName);
+            byte[] bytesOut = await GetImageAsync(inImageProcessed.FileName);
 
             // Null and empty bytes both end up as "", so a single length check covers a failed
             // read or conversion.
             string base64String = bytesOut == null ? "" : Convert.ToBase64String(bytesOut);
             if (base64String.Length == 0)
             {
-                inImgeImageProcessed.Success = false;
-                inImgeImageProcessed.ErrorMessage = "No bytes returned from get image";
-                return inImgeImageProcessed;
+                inImageProcessed.Success = false;
+                inImageProcessed.ErrorMessage = "No bytes returned from get image";
+                return inImageProcessed;
             }
 
             newImage.content = base64String;
 
             Feature classificationRequest = new Feature { type = "LABEL_DETECTION" };
             Feature landmarkRequest = new Feature { type = "LANDMARK_DETECTION" };
-            Feature textDetectionrequest = new Feature { type = "TEXT_DETECTION" };
+            Feature textDetectionRequest = new Feature { type = "TEXT_DETECTION" };
 
             var featuresNew = new List<Feature>
             {
                 classificationRequest,
                 landmarkRequest,
-                textDetectionrequest
+                textDetectionRequest
             };
 
             Request requests = new Request
@@ -368,26 +368,26 @@ namespace MibeTec.App.Win.Classes.Image
             AppPayLoad appPayLoad = new AppPayLoad
             {
                 PayLoad = payLoad,
-                FileName = inImgeImageProcessed.FileName
+                FileName = inImageProcessed.FileName
             };
 
             try
             {
                 Console.WriteLine(
-                    @"GetKeyWordsTask File in = " + inImgeImageProcessed.FileName); //Use for troubleshooting
+                    @"GetKeyWordsTask File in = " + inImageProcessed.FileName); //Use for troubleshooting
 
                 Api api = new Api();
                 var getKeywords = await api.GetKeywords(appPayLoad);
                 // The service message becomes ErrorMessage. Keywords are not touched on this path.
                 if (getKeywords.Success == false)
                 {
-                    inImgeImageProcessed.Success = false;
-                    inImgeImageProcessed.ErrorMessage = getKeywords.Message;
-                    return inImgeImageProcessed;
+                    inImageProcessed.Success = false;
+                    inImageProcessed.ErrorMessage = getKeywords.Message;
+                    return inImageProcessed;
                 }
 
                 Console.WriteLine(
-                    @"GetKeyWordsTask File out = " + inImgeImageProcessed.FileName); //Use for troubleshooting
+                    @"GetKeyWordsTask File out = " + inImageProcessed.FileName); //Use for troubleshooting
                 if (getKeywords.Data != null && getKeywords.Success)
                 {
                     outKeywords.AddRange(getKeywords.Data);
@@ -395,30 +395,30 @@ namespace MibeTec.App.Win.Classes.Image
 
                 // Replaces rather than appends. The merge with the file's keywords happens in
                 // ProcessImageAsync.
-                inImgeImageProcessed.Keywords = outKeywords;
+                inImageProcessed.Keywords = outKeywords;
 
                 if (getKeywords.Success == false && getKeywords.Message == "Bad Gateway")
                 {
                     Queue.ClearImageQueue();
                     MessageBox.Show(
                         @"There was an issue with the server and your processing has been stopped.  Please try again in a few minutes");
-                    inImgeImageProcessed.Success = false;
-                    inImgeImageProcessed.ErrorMessage = "Unable to reach server";
-                    return inImgeImageProcessed;
+                    inImageProcessed.Success = false;
+                    inImageProcessed.ErrorMessage = "Unable to reach server";
+                    return inImageProcessed;
                 }
 
 
-                return inImgeImageProcessed;
+                return inImageProcessed;
             }
             catch (TaskCanceledException ex)
             {
                 // Check if it was a cancellation
                 if (ex.CancellationToken.IsCancellationRequested)
                 {
-                    inImgeImageProcessed.Success = false;
-                    inImgeImageProcessed.State = ImageProcessingState.Failed;
-                    inImgeImageProcessed.ErrorMessage = "Request was canceled";
-                    return inImgeImageProcessed;
+                    inImageProcessed.Success = false;
+                    inImageProcessed.State = ImageProcessingState.Failed;
+                    inImageProcessed.ErrorMessage = "Request was canceled";
+                    return inImageProcessed;
                 }
 
                 // Otherwise, handle the timeout exception
@@ -427,9 +427,9 @@ namespace MibeTec.App.Win.Classes.Image
             catch (Exception e)
             {
                 Console.WriteLine(e);
-                inImgeImageProcessed.Success = false;
-                inImgeImageProcessed.State = ImageProcessingState.Failed;
-                return inImgeImageProcessed;
+                inImageProcessed.Success = false;
+                inImageProcessed.State = ImageProcessingState.Failed;
+                return inImageProcessed;
             }
         }
 
