@@ -190,11 +190,11 @@ namespace MibeTec.App.Win
                     }
                 }
 
-                foreach (var newNode in treeNodeCollection)
+                foreach (TreeNode newNode in treeNodeCollection)
                 {
-                    if (newNode != null && ((TreeNode)newNode).Nodes.Count > 0)
+                    if (newNode != null && newNode.Nodes.Count > 0)
                     {
-                        await GetUnprocessedItemsFromTreeViewAsync(((TreeNode)newNode).Nodes);
+                        await GetUnprocessedItemsFromTreeViewAsync(newNode.Nodes);
                     }
                 }
             }).ConfigureAwait(false);
@@ -406,10 +406,9 @@ namespace MibeTec.App.Win
 
             try
             {
-                System.Drawing.Image image;
                 // The stream stays open: GDI+ reads from it for as long as the image lives.
                 var imageStream = new MemoryStream(await Processing.GetImageAsync(selectedNode.Name));
-                image = System.Drawing.Image.FromStream(imageStream);
+                var image = System.Drawing.Image.FromStream(imageStream);
 
                 var populatedImageProcessed = await PopulateImageProcessed(selectedNode);
                 var flowLayoutPanel = new FlowLayoutPanel
@@ -547,8 +546,8 @@ namespace MibeTec.App.Win
                 AutoSize = true,
                 Font = new Font("Arial", 12, FontStyle.Regular) // Match label font
             };
-            newTextBox.KeyDown += new KeyEventHandler(TextBox_KeyDown);
-            newTextBox.Leave += new EventHandler(TextBox_Leave);
+            newTextBox.KeyDown += TextBox_KeyDown;
+            newTextBox.Leave += TextBox_Leave;
             return newTextBox;
         }
 
@@ -591,7 +590,7 @@ namespace MibeTec.App.Win
         {
             var keywordLabel = (Label)sender;
             var tagModifier = new TreeViewTagModifier();
-            tagModifier.NodeChanged += new EventHandler(TagModifierOnNodeChanged);
+            tagModifier.NodeChanged += TagModifierOnNodeChanged;
             await tagModifier.RemoveKeywordFromTags(treImages, keywordLabel.Text, ';');
         }
 
@@ -963,7 +962,7 @@ namespace MibeTec.App.Win
         public async Task<Image> PopulateImageProcessed(TreeNode inTreeNode)
         {
             var outImageProcessed = new Image();
-            UpdateGui((() =>
+            UpdateGui(() =>
             {
                 List<string> tagList = null;
                 if (inTreeNode.Tag != null)
@@ -979,7 +978,7 @@ namespace MibeTec.App.Win
                 }
 
                 outImageProcessed.FileName = inTreeNode.Name;
-            }));
+            });
             var imageWithDetails = await Processing.ReadTitleAndDescriptionFromFileAsync(Globals.ExifToolPath, outImageProcessed);
             outImageProcessed.Description = imageWithDetails.Description;
             outImageProcessed.Title = imageWithDetails.Title;

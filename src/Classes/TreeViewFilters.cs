@@ -70,8 +70,7 @@ namespace MibeTec.App.Win.Classes
                     // The new keyword list is written to the image file before NodeChanged fires,
                     // with the Image as sender.
                     await Image.Processing.SaveKeywordsToFileAsync(Globals.ExifToolPath, selectedImage,false);
-                    EventHandler? handler = NodeChanged;
-                    handler?.Invoke(selectedImage, EventArgs.Empty);
+                    NodeChanged?.Invoke(selectedImage, EventArgs.Empty);
                 }
             }
 

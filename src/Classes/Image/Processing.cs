@@ -490,7 +490,7 @@ namespace MibeTec.App.Win.Classes.Image
             catch (Exception e)
             {
                 inImage.Success = false;
-                inImage.ErrorMessage = $@"Error reading metadata from file: " + e.Message;
+                inImage.ErrorMessage = @"Error reading metadata from file: " + e.Message;
                 Console.WriteLine(inImage.ErrorMessage);
             }
 
@@ -802,10 +802,9 @@ namespace MibeTec.App.Win.Classes.Image
         public static async Task<Processed.Image> SaveKeywordsToFileAsync(string exifToolPath,
             Processed.Image inImageProcessed, bool replayOnError = false)
         {
-            string arguments;
             // Example: [Sky, A"B] gives -Subject="Sky" -keywords="Sky" -Subject="A\"B"
             // -keywords="A\"B". A null list assigns empty values, which clears both tags.
-            arguments = inImageProcessed.Keywords != null ? inImageProcessed.Keywords.Aggregate("", (current, singleKeyword) => current + (" -Subject=\"" + EscapeArgument(singleKeyword) + "\" -keywords=\"" + EscapeArgument(singleKeyword) + "\"")) : "-Subject=\"\" -Keywords=\"\"";
+            string arguments = inImageProcessed.Keywords != null ? inImageProcessed.Keywords.Aggregate("", (current, singleKeyword) => current + (" -Subject=\"" + EscapeArgument(singleKeyword) + "\" -keywords=\"" + EscapeArgument(singleKeyword) + "\"")) : "-Subject=\"\" -Keywords=\"\"";
 
             // An empty list aggregates to "" and is handled the same way as null.
             if (arguments == "")
@@ -951,8 +950,6 @@ namespace MibeTec.App.Win.Classes.Image
         {
             try
             {
-                FileInfo fileInfo = new FileInfo(inputFilePath);
-
                 // Load the image using ImageMagick
                 using (var image = new MagickImage(inputFilePath))
                 {
@@ -1001,7 +998,7 @@ namespace MibeTec.App.Win.Classes.Image
 
             try
             {
-                if (Directory.Exists((dir)) == false)
+                if (Directory.Exists(dir) == false)
                 {
                     Directory.CreateDirectory(dir);
                 }
