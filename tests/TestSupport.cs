@@ -159,8 +159,12 @@ namespace Tests
             var until = DateTime.Now.AddSeconds(60);
             while (!Ui(condition))
             {
-                Assert.True(DateTime.Now < until, "timed out waiting for " + what + "; the tree: " +
-                    string.Join(", ", Ui(() => All(Get<TreeView>("treImages").Nodes).Select(n => n.Text))) + "; ExifTool: " + Globals.ExifToolPath);
+                if (DateTime.Now >= until)
+                {
+                    // The tree is read on the window's thread, which may be rebuilding it.
+                    Assert.Fail("timed out waiting for " + what + "; the tree: " +
+                        Ui(() => string.Join(", ", All(Get<TreeView>("treImages").Nodes).Select(n => n.Text))) + "; ExifTool: " + Globals.ExifToolPath);
+                }
                 Thread.Sleep(100);
             }
         }
@@ -190,7 +194,7 @@ namespace Tests
                 return (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
             });
             // Closing the window while the box's own loop still runs can leave that loop stuck.
-            WaitForValue(() => box.Visible ? null : text, "the message box to close");
+            WaitForValue(() => Ui(() => box.Visible) ? null : text, "the message box to close");
             return text;
         }
 

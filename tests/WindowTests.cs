@@ -54,14 +54,25 @@ namespace Tests
         private KeywordLabel[] KeywordLabels(FormRunner app) => app.Ui(() =>
             app.Get<Panel>("panKeywordHolder").Controls.OfType<FlowLayoutPanel>().SelectMany(p => p.Controls.OfType<KeywordLabel>()).ToArray());
 
+        /// <summary>
+        /// Starts the window with an empty folder first in the picture folder. The tree selects its top node by
+        /// itself when it gets the focus; on an image, that would start a load of its details that could end
+        /// after the one that Select starts and replace its tags.
+        /// </summary>
+        private FormRunner StartWithAFolderFirst()
+        {
+            Directory.CreateDirectory(Path.Combine(Pictures, "albums"));
+            return Start();
+        }
+
+        /// <summary>Selects an image once its keywords are read (so that only this selection loads its details) and waits for them.</summary>
         private void Select(FormRunner app, string nodeText, int keywordCount)
         {
             app.WaitFor(() => app.Node(nodeText) != null, "the tree");
             var node = app.Node(nodeText);
-            // The tree may have selected the node by itself before its keywords were read.
-            app.Ui(() => app.Get<TreeView>("treImages").SelectedNode = null);
             app.Ui(() => app.Get<TreeView>("treImages").SelectedNode = node);
-            app.WaitFor(() => app.Get<PictureBox>("picImageDisplay").Image != null && KeywordLabels(app).Length == keywordCount + 1, "the preview");
+            app.WaitFor(() => (string)app.Get<PictureBox>("picImageDisplay").Tag == node.Name &&
+                app.Get<PictureBox>("picImageDisplay").Image != null && KeywordLabels(app).Length == keywordCount + 1, "the preview");
         }
 
         /// <summary>Clicks a tag's X or + button, or with "OnMouseEnter" moves the pointer onto it.</summary>
@@ -133,7 +144,7 @@ namespace Tests
             Processing.SaveKeywordsToFileAsync(Globals.ExifToolPath,
                 new MibeTec.App.Win.Shared.Processed.Image(file, KeywordsOf(file)) { Title = "Beach: day" }).Wait();
             MakeImage("dune.jpg", keywords: "sand");
-            var app = Start();
+            var app = StartWithAFolderFirst();
 
             Select(app, "beach.jpg (2)", 2);
 
@@ -152,7 +163,7 @@ namespace Tests
         public void AddKeyword_WritesTheFile_RefusesADuplicate_IgnoresAnEmptyBox()
         {
             var file = MakeImage("beach.jpg", keywords: "sea");
-            var app = Start();
+            var app = StartWithAFolderFirst();
             Select(app, "beach.jpg (1)", 1);
 
             TextBox KeywordBox() => app.Ui(() => app.Get<Panel>("panKeywordHolder").Controls[0].Controls.OfType<TextBox>().Single());
@@ -184,7 +195,7 @@ namespace Tests
             var beach = MakeImage("beach.jpg", keywords: new[] { "sea", "sand", "sun" });
             var dune = MakeImage("dune.jpg", keywords: new[] { "sand", "sun" });
             var tall = MakeImage("tall.jpg", keywords: "sand");
-            var app = Start();
+            var app = StartWithAFolderFirst();
             app.WaitFor(() => app.Node("beach.jpg (3)") != null && app.Node("dune.jpg (2)") != null && app.Node("tall.jpg (1)") != null, "the tree");
             Select(app, "beach.jpg (3)", 3);
 
@@ -274,7 +285,7 @@ namespace Tests
         public void MoreInfo_ShowsTheImageAndAddsAKeywordToTheFile()
         {
             var file = MakeImage("beach.jpg", keywords: "sea");
-            var app = Start();
+            var app = StartWithAFolderFirst();
             Select(app, "beach.jpg (1)", 1);
 
             app.Raise("btnMoreImageDetails_Click", null, EventArgs.Empty);
@@ -298,7 +309,7 @@ namespace Tests
             var file = MakeImage("beach.jpg", keywords: "sea");
             var record = RecordExplorerCalls();
             Settings.SetSetting(ConfigItems.Path, Path.Combine(Root, "missing"));
-            var app = Start();
+            var app = StartWithAFolderFirst();
             // No folder is open yet, so no image has been shown.
             app.Ui(() => typeof(FrmMain).GetMethod("picImageDisplay_DoubleClick", System.Reflection.BindingFlags.NonPublic |
                 System.Reflection.BindingFlags.Instance).Invoke(app.Form, new object[] { null, EventArgs.Empty }));
