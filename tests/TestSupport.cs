@@ -188,14 +188,25 @@ namespace Tests
         public string AnswerMessageBox(DialogResult answer)
         {
             var box = OpenDialog(f => f.GetType().Name == "MessageBoxForm");
-            var text = Ui(() =>
+            using (var hidden = new ManualResetEventSlim())
             {
-                box.DialogResult = answer;
-                return (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
-            });
-            // Closing the window while the box's own loop still runs can leave that loop stuck.
-            WaitForValue(() => Ui(() => box.Visible) ? null : text, "the message box to close");
-            return text;
+                var text = Ui(() =>
+                {
+                    // Told on the window's thread, which the box's answer may close.
+                    box.VisibleChanged += (s, e) =>
+                    {
+                        if (!box.Visible)
+                        {
+                            hidden.Set();
+                        }
+                    };
+                    box.DialogResult = answer;
+                    return (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
+                });
+                // Closing the window while the box's own loop still runs can leave that loop stuck.
+                Assert.True(hidden.Wait(TimeSpan.FromSeconds(60)), "timed out waiting for the message box to close");
+                return text;
+            }
         }
 
         public void Dispose()

@@ -36,12 +36,15 @@ namespace Tests
             base.Dispose();
         }
 
-        /// <summary>Puts an explorer.exe first on PATH that writes what it was asked to show into the returned file.</summary>
+        /// <summary>
+        /// Puts an explorer.exe first on PATH that writes what it was asked to show into the returned file
+        /// (through a rename, so that the file never stands there empty).
+        /// </summary>
         private string RecordExplorerCalls()
         {
             var record = Path.Combine(Root, "explorer.txt");
             var bin = Directory.CreateDirectory(Path.Combine(Root, "bin")).FullName;
-            File.WriteAllText(Path.Combine(bin, "explorer.exe"), "#!/bin/sh\nprintf '%s\\n' \"$*\" > " + record + "\n");
+            File.WriteAllText(Path.Combine(bin, "explorer.exe"), "#!/bin/sh\nprintf '%s\\n' \"$*\" > " + record + ".new && mv " + record + ".new " + record + "\n");
             System.Diagnostics.Process.Start("chmod", "+x " + Path.Combine(bin, "explorer.exe")).WaitForExit();
             _path = Environment.GetEnvironmentVariable("PATH");
             Environment.SetEnvironmentVariable("PATH", bin + ":" + _path);
